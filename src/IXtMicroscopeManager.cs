@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using Rendario.Applications.Perseus.Base.Types;
+using FovRectangle = Rendario.Applications.Perseus.Base.Types.FovRectangle;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.XT.Interoperability;
 using Rendario.Applications.Perseus.Project;

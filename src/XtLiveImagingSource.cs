@@ -63,14 +63,14 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
         }
 
-        private void microscopeManager_WorkingDistanceChanged( object sender, Rendario.Applications.SAL.BeamPropertyChangedEventArgs<Rendario.Types.Length> e ) {
+        private void microscopeManager_WorkingDistanceChanged( object sender, BeamPropertyChangedEventArgs<Rendario.Types.Length> e ) {
             // Changes for the beam that is not selected are ignored so that focus only reflects
             // the active beam.
             if( this.microscopeManager.CurrentBeamType == e.BeamType )
                 this.Focus = Base.Types.Length.FromMeters( e.Data.RawValue );
         }
 
-        private void microscopeManager_WorkingDistanceLimitsChanged( object sender, Rendario.Applications.SAL.LimitsChangeEventArgs<Rendario.Types.Length> e ) {
+        private void microscopeManager_WorkingDistanceLimitsChanged( object sender, LimitsChangeEventArgs<Rendario.Types.Length> e ) {
         
             if( this.microscopeManager.CurrentBeamType == e.BeamType )
                 this.FocusLimits = e.Data.ToBase();

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Configuration;
 
-using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Base.Types.Conversions;
 using Rendario.Applications.SAL;
