@@ -238,7 +238,69 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
     private XtFiducialParameters ScanChangedAcquisitionParameters()
     {
-      return null;
+      if (fiducialParameters == null || fiducialParameters.AcquisitionParameters == null)
+      {
+        return null;
+      }
+
+      // Reads back each value that was applied and keeps those the user changed on the microscope
+      // since; the holder's later fiducials get them through the changeset.
+      XtAcquisitionParameters applied = fiducialParameters.AcquisitionParameters;
+      BeamType beamType = applied.BeamType ?? microscopeManager.CurrentBeamType;
+      var changes = XtFiducialParameters.CreateEmpty();
+      XtAcquisitionParameters changed = changes.AcquisitionParameters;
+      Rendario.Types.Length hfw = microscopeManager.GetHfw(beamType);
+      if (applied.Hfw != null && !IsSame(applied.Hfw.RawValue, hfw.RawValue))
+      {
+        changed.Hfw = hfw;
+      }
+
+      Dwell dwellTime = microscopeManager.GetDwellTime(beamType);
+      if (applied.DwellTime != null && !IsSame(applied.DwellTime.RawValue, dwellTime.RawValue))
+      {
+        changed.DwellTime = dwellTime;
+      }
+
+      ScanResolution scanResolution = microscopeManager.GetScanResolution(beamType);
+      if (applied.ScanResolution != null && !XtMicroscopeManager.FindNearestResolution(applied.ScanResolution.Value, microscopeManager.GetAvailableResolutions(beamType)).Equals(scanResolution))
+      {
+        changed.ScanResolution = scanResolution;
+      }
+
+      Volt highVoltage = microscopeManager.GetBeamHighVoltage(beamType);
+      if (applied.BeamHighVoltage != null && !IsSame(applied.BeamHighVoltage.RawValue, highVoltage.RawValue))
+      {
+        changed.BeamHighVoltage = highVoltage;
+      }
+
+      Ampere beamCurrent = microscopeManager.GetBeamCurrent(beamType);
+      if (applied.BeamCurrent != null && !IsSame(applied.BeamCurrent.RawValue, beamCurrent.RawValue))
+      {
+        changed.BeamCurrent = beamCurrent;
+      }
+
+      if (changed.Hfw == null && changed.DwellTime == null && changed.ScanResolution == null && changed.BeamHighVoltage == null && changed.BeamCurrent == null)
+      {
+        return null;
+      }
+
+      if (calibratedFiducialParametersChangeset == null)
+      {
+        calibratedFiducialParametersChangeset = XtFiducialParameters.CreateEmpty();
+      }
+
+      calibratedFiducialParametersChangeset.CopyFrom(changes);
+
+      // The fiducial's calibration: its earlier calibration with this holder's changes on top.
+      var calibrated = XtFiducialParameters.CreateEmpty();
+      calibrated.CopyFrom(currentCalibratedFiducialParameters);
+      calibrated.CopyFrom(calibratedFiducialParametersChangeset);
+      return calibrated;
+    }
+
+    private static bool IsSame(double appliedValue, double actualValue)
+    {
+      return Math.Abs(appliedValue - actualValue) <= 1e-9 * Math.Max(Math.Abs(appliedValue), Math.Abs(actualValue));
     }
 
     private void BuildNewCalibration(IFiducialInfo fiducial, XtFiducialParameters calibratedParameters)

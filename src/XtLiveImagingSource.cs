@@ -227,15 +227,15 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
         }
 
         /// <summary>
-        /// The queued state is cast to double and passed to SetWorkingDistance as meters; a failure
-        /// here is only logged.
+        /// The queued state is the new focus length; it is passed to SetWorkingDistance in meters. A
+        /// failure here is only logged.
         /// </summary>
         private void SetFocus( object o ) {
             try {
                 //
                 // EMS expects SetWorkingDistance() in meters!
                 //
-                double metersFocus = (double)o; 
+                double metersFocus = ((Length)o).Meters;
 
                 // This object is passed as the source of the change.
                 this.microscopeManager.SetWorkingDistance( this, this.microscopeManager.CurrentBeamType, new Rendario.Types.Length( metersFocus ) );

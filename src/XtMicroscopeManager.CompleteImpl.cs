@@ -963,6 +963,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
             this.ConnectionState = connected ? MicroscopeConnectionState.Connected : MicroscopeConnectionState.Disconnected;
             this.keepAliveTimer.Enabled = this.IsConnected;
+            this.reconnectTimer.Enabled = !this.IsConnected;
             return connected;
         }
 
@@ -1406,7 +1407,11 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
         /// </returns>
         public IAcquisitionParameters CreatePreviewParameters(Perseus.Base.Types.Length? hfw)
         {
-            throw new NotImplementedException("XtMicroscopeManager.CreatePreviewParameters() not implemented yet");
+            return new XtAcquisitionParameters
+            {
+                BeamType = this.CurrentBeamType,
+                Hfw = hfw.HasValue ? hfw.Value.ToRendarioType() : this.GetHfw(this.CurrentBeamType)
+            };
         }
 
         #endregion

@@ -368,7 +368,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
         private void reconnectTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             this.reconnectTimer.Enabled = false;
-            this.reconnectTimer.Enabled = !this.IsConnected;
+            this.CheckIsConnected();
             this.keepAliveTimer.Enabled = this.IsConnected;
         }
 

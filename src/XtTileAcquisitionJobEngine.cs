@@ -395,6 +395,14 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                 return;
             }
 
+            // A scan rotation warning that the user declines ends the job the same way.
+            if (!this.CheckScanRotation(job))
+            {
+                this.TryDisposeJobLocks();
+                OnStopped();
+                return;
+            }
+
             // Start returns here. All hardware setup runs on a thread-pool thread, so it must not
             // rely on the caller's thread.
             State = JobState.Starting;
