@@ -250,13 +250,13 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
       var changes = XtFiducialParameters.CreateEmpty();
       XtAcquisitionParameters changed = changes.AcquisitionParameters;
       Rendario.Types.Length hfw = microscopeManager.GetHfw(beamType);
-      if (applied.Hfw != null && !IsSame(applied.Hfw.RawValue, hfw.RawValue))
+      if (applied.Hfw != null && !IsSame(applied.Hfw.GetValue(LinearUnit.Meters), hfw.GetValue(LinearUnit.Meters)))
       {
         changed.Hfw = hfw;
       }
 
       Dwell dwellTime = microscopeManager.GetDwellTime(beamType);
-      if (applied.DwellTime != null && !IsSame(applied.DwellTime.RawValue, dwellTime.RawValue))
+      if (applied.DwellTime != null && !IsSame(applied.DwellTime.GetValue(TimeUnit.Seconds), dwellTime.GetValue(TimeUnit.Seconds)))
       {
         changed.DwellTime = dwellTime;
       }
@@ -268,13 +268,13 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
       }
 
       Volt highVoltage = microscopeManager.GetBeamHighVoltage(beamType);
-      if (applied.BeamHighVoltage != null && !IsSame(applied.BeamHighVoltage.RawValue, highVoltage.RawValue))
+      if (applied.BeamHighVoltage != null && !IsSame(applied.BeamHighVoltage.GetValue(VoltUnit.Volts), highVoltage.GetValue(VoltUnit.Volts)))
       {
         changed.BeamHighVoltage = highVoltage;
       }
 
       Ampere beamCurrent = microscopeManager.GetBeamCurrent(beamType);
-      if (applied.BeamCurrent != null && !IsSame(applied.BeamCurrent.RawValue, beamCurrent.RawValue))
+      if (applied.BeamCurrent != null && !IsSame(applied.BeamCurrent.GetValue(AmpereUnit.Ampere), beamCurrent.GetValue(AmpereUnit.Ampere)))
       {
         changed.BeamCurrent = beamCurrent;
       }

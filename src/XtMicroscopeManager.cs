@@ -1003,9 +1003,8 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             {
                 this.EnsureSightPosition(beamType);
                 this.CurrentBeamType = beamType;
-                // Dwell.RawValue is passed as the time quantity, so its raw unit must be seconds
-                // to match SAL.
-                var grabSettings = new ImageGrabSettings(resolution, new Rendario.Common.Quantities.Time(dwell.RawValue), (int)frames);
+                // SAL takes the dwell time in seconds.
+                var grabSettings = new ImageGrabSettings(resolution, new Rendario.Common.Quantities.Time(dwell.GetValue(TimeUnit.Seconds)), (int)frames);
                 switch (beamType)
                 {
                     case BeamType.Ion:

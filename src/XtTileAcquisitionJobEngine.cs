@@ -362,12 +362,13 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             }
 
             // The checks below run after the layer lock is taken. A failing axis or scan-rotation
-            // check throws while still holding that lock.
+            // check releases that lock, then throws.
             StageAxisMask axesMask;
             bool axesAreAvailable = this.tileLayerManager.CheckAxes(this.JobTileLayer, out axesMask);
 
             if (!axesAreAvailable)
             {
+                this.TryDisposeJobLocks();
                 throw new Exception("The tile set cannot be acquired. Some axes required for the acquisition are locked or not available.");
             }
 
@@ -375,6 +376,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
             if (!scanRotationIsSet)
             {
+                this.TryDisposeJobLocks();
                 throw new Exception(string.Format("The tile set cannot be acquired. It requires the scan rotation angle {0}°. The angle cannot be set.", JobTileLayer.ScanRotation.Degrees));
             }
 

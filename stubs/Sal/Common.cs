@@ -103,10 +103,14 @@ namespace Rendario.Applications.SAL.Infrastructure
         }
 
         public T ActualValue { get { return Value; } set { Value = value; } }
-        public T TargetValue { get { return Value; } set { Value = value; } }
+        /// <summary>Sets the value; for a lens setting (the working distance) this runs a degauss cycle, counted in Degausses.</summary>
+        public T TargetValue { get { return Value; } set { Value = value; Degausses++; } }
 
-        /// <summary>Same as TargetValue: the simulation has no degauss cycle.</summary>
+        /// <summary>Same as TargetValue without the degauss cycle.</summary>
         public T TargetValueNoDegauss { get { return Value; } set { Value = value; } }
+
+        /// <summary>How many times the value was set through TargetValue (with degauss).</summary>
+        public int Degausses { get; private set; }
 
         public Limits<T> LogicalLimits
         {

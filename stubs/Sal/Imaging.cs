@@ -133,7 +133,7 @@ namespace Rendario.Applications.SAL.Imaging
 
     public partial class ImageDataSource : IImageDataSource
     {
-        /// <summary>Live frames come every 200 ms while acquiring.</summary>
+        /// <summary>Live frames come every 200 ms while acquiring, each with two partial updates before it.</summary>
         private const int LivePeriodMs = 200;
         private readonly object sync = new object();
         private readonly SimulatedMicroscope microscope;
@@ -192,8 +192,12 @@ namespace Rendario.Applications.SAL.Imaging
             int depth = settings.ColorDepth == 16 || settings.ColorDepth == 24 ? settings.ColorDepth : 8;
             var pixels = microscope.Render(beam, Quad, resolution.Width, resolution.Height, depth);
             Remember(resolution.Width, resolution.Height, depth, pixels);
+            LastGrabSettings = settings;
             return new AdornedImage(resolution.Width, resolution.Height, depth, (byte[])pixels.Clone());
         }
+
+        /// <summary>The settings of the last grab on this quad (null before the first), as a real instrument logs them.</summary>
+        public ImageGrabSettings LastGrabSettings { get; private set; }
 
         /// <summary>A copy of the quad's last image (grabbed or live); throws when it has none.</summary>
         public AdornedImage GetImageCopy()
@@ -243,11 +247,23 @@ namespace Rendario.Applications.SAL.Imaging
                 var resolution = beam.Scanning.Resolution;
                 var pixels = microscope.Render(beam, Quad, resolution.Width, resolution.Height, 8);
                 Remember(resolution.Width, resolution.Height, 8, pixels);
-                LiveImageUpdate?.Invoke(this, new LiveImageUpdateEventArgs
+                // The scan reports its progress: the frame scanned to a third and to two thirds
+                // (rows below still black), then the whole frame.
+                for (int part = 1; part <= 3; part++)
                 {
-                    Width = resolution.Width, Height = resolution.Height, Stride = resolution.Width,
-                    PixelDepth = 8, Buffer = pixels, IsEndOfFrame = true
-                });
+                    var buffer = pixels;
+                    if (part < 3)
+                    {
+                        buffer = new byte[pixels.Length];
+                        Array.Copy(pixels, buffer, resolution.Height * part / 3 * resolution.Width);
+                    }
+
+                    LiveImageUpdate?.Invoke(this, new LiveImageUpdateEventArgs
+                    {
+                        Width = resolution.Width, Height = resolution.Height, Stride = resolution.Width,
+                        PixelDepth = 8, Buffer = buffer, IsEndOfFrame = part == 3
+                    });
+                }
             }
             catch (Exception)
             {

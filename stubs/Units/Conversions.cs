@@ -13,9 +13,9 @@ namespace Rendario.Applications.Perseus.Base.Types.Conversions
     public static partial class TypeExtensions
     {
         // ---- to the host's Base.Types ----
-        public static B.Length ToBase(this T.Length length) { return B.Length.FromMeters(length.RawValue); }
+        public static B.Length ToBase(this T.Length length) { return B.Length.FromMeters(length.SI); }
 
-        public static B.Angle ToBase(this T.Angle angle) { return B.Angle.FromRadians(angle.RawValue); }
+        public static B.Angle ToBase(this T.Angle angle) { return B.Angle.FromRadians(angle.SI); }
 
         public static B.Length ToBase(this Q.Length length) { return B.Length.FromMeters(length.Value); }
 
@@ -52,21 +52,21 @@ namespace Rendario.Applications.Perseus.Base.Types.Conversions
         // ---- to Rendario.Types ----
         public static T.Length ToRendarioType(this B.Length length) { return new T.Length(length.Meters); }
 
-        public static T.Angle ToRendarioType(this B.Angle angle) { return new T.Angle(angle.Radians); }
+        public static T.Angle ToRendarioType(this B.Angle angle) { return new T.Angle(angle.Degrees, T.AngleUnit.Degrees); }
 
         /// <summary>A fraction (0.1 is 10 %) as a percentage.</summary>
         public static T.Percentage ToRendarioPercentage(this double fraction) { return T.Percentage.FromFraction(fraction); }
 
         // ---- to Rendario.Common.Quantities ----
-        public static Q.Length ToQuantity(this T.Length length) { return length == null ? null : new Q.Length(length.RawValue); }
+        public static Q.Length ToQuantity(this T.Length length) { return length == null ? null : new Q.Length(length.SI); }
 
-        public static Q.Angle ToQuantity(this T.Angle angle) { return angle == null ? null : new Q.Angle(angle.RawValue); }
+        public static Q.Angle ToQuantity(this T.Angle angle) { return angle == null ? null : new Q.Angle(angle.SI); }
 
-        public static Q.Time ToQuantity(this T.Dwell dwell) { return dwell == null ? null : new Q.Time(dwell.RawValue); }
+        public static Q.Time ToQuantity(this T.Dwell dwell) { return dwell == null ? null : new Q.Time(dwell.SI); }
 
-        public static Q.Voltage ToQuantity(this T.Volt volt) { return volt == null ? null : new Q.Voltage(volt.RawValue); }
+        public static Q.Voltage ToQuantity(this T.Volt volt) { return volt == null ? null : new Q.Voltage(volt.SI); }
 
-        public static Q.Current ToQuantity(this T.Ampere current) { return current == null ? null : new Q.Current(current.RawValue); }
+        public static Q.Current ToQuantity(this T.Ampere current) { return current == null ? null : new Q.Current(current.SI); }
 
         public static Q.Length ToQuantity(this B.Length length) { return new Q.Length(length.Meters); }
 

@@ -1,5 +1,6 @@
 // Stand-in for the host's typed values (Rendario.Types): the common base of Length, Dwell, Angle, Volt and Ampere.
-// The value is kept in SI units (meters, seconds, radians, volts, amperes); units only convert on the way in and out.
+// The value is kept in SI units (meters, seconds, radians, volts, amperes) together with the unit it was given
+// in: RawValue is the value in that unit, GetValue converts to any unit.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -20,11 +21,21 @@ namespace Rendario.Types
         [DataMember(Name = "Value")]
         private double value;
 
-        /// <summary>The value in SI units.</summary>
+        /// <summary>The symbol of the unit the value was given in; null for the SI unit.</summary>
+        [DataMember(Name = "Unit", EmitDefaultValue = false)]
+        private string rawUnit;
+
+        /// <summary>The value in the unit it was given in (SI when it was given without one).</summary>
         public double RawValue
         {
+            get { return rawUnit == null ? value : Unit.Find<TUnit>(rawUnit).FromSI(value); }
+        }
+
+        /// <summary>The value in SI units.</summary>
+        internal double SI
+        {
             get { return value; }
-            protected set { this.value = value; }
+            set { this.value = value; }
         }
 
         /// <summary>A zero value.</summary>
@@ -44,6 +55,7 @@ namespace Rendario.Types
         {
             if (unit == null) throw new ArgumentNullException("unit");
             value = unit.ToSI(v);
+            rawUnit = unit.Symbol;
         }
 
         protected void Set(string text)
@@ -52,7 +64,7 @@ namespace Rendario.Types
             TUnit unit;
             ParseForValueAndUnit(text, out v, out unit);
             if (double.IsNaN(v)) throw new FormatException("Not a value with a unit: '" + text + "'");
-            value = unit == null ? v : unit.ToSI(v);
+            if (unit == null) value = v; else Set(v, unit);
         }
 
         public double GetValue(TUnit unit)

@@ -64,6 +64,8 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Import
                 newAcqusitionPArameters.WdInterpolationData = oldParameters.WdInterpolationData != null ? (WdInterpolationData)oldParameters.WdInterpolationData.Clone() : null;
                 newAcqusitionPArameters.NumberOfFrames = oldParameters.NumberOfFrames;
                 newAcqusitionPArameters.ScanResolution = oldParameters.ScanResolution;
+                newAcqusitionPArameters.LensMode = oldParameters.LensMode;
+                newAcqusitionPArameters.DetectorSettings = oldParameters.DetectorSettings;
             }
 
             // Converted layers treat zero-valued pixels as transparent.
