@@ -111,8 +111,6 @@ namespace Rendario.Applications.Perseus.Common.Manager
         public BasePosition? StagePosition { get { return stagePosition; } }
         public T Parameters { get { return acquisitionParameters; } }
         object IFiducialDefinition.AcquisitionParameters { get { return acquisitionParameters; } }
-        public IList<PluginReferenceImageDefinition> ReferenceImages { get { return referenceImages; } }
-        public IList<PluginGuidanceImageDefinition> GuidanceImages { get { return guidanceImages; } }
     }
 
     /// <summary>A holder: guid, name, its parameters (T) and its fiducials by guid.</summary>
@@ -173,7 +171,6 @@ namespace Rendario.Applications.Perseus.Common.Manager
         private readonly Dictionary<Guid, string> sourceFiles = new Dictionary<Guid, string>();
 
         public Guid PluginGuid { get { return pluginDescriptor.PluginGuid; } }
-        public string HolderDefinitionFolderPath { get { return holderDefinitionFolderPath; } }
 
         protected abstract IHolderDefinition LoadHolderDefinition(string holderDefinitionPath);
 
@@ -195,13 +192,6 @@ namespace Rendario.Applications.Perseus.Common.Manager
                 definitions = loaded;
             }
             return definitions.AsReadOnly();
-        }
-
-        /// <summary>Forgets what was read, so the folder is read again.</summary>
-        public void Reload()
-        {
-            definitions = null;
-            sourceFiles.Clear();
         }
 
         /// <summary>The holder's definition from the folder (no path), a holder file or a saved definition.</summary>

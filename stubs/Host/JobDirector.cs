@@ -24,11 +24,8 @@ namespace Rendario.Applications.Perseus.Host
         /// <summary>The last exception an engine's Start or Error reported.</summary>
         public Exception LastError { get; private set; }
 
-        public IList<IJobEngine> Engines { get { lock (sync) return engines.ToList(); } }
-
         public void AddJobEngine(IJobEngine engine)
         {
-            if (engine == null) throw new ArgumentNullException("engine");
             lock (sync)
             {
                 if (engines.Contains(engine)) return;
@@ -60,7 +57,6 @@ namespace Rendario.Applications.Perseus.Host
         /// <summary>Puts the job first in the queue and starts it when nothing runs.</summary>
         public void PreemptJob(IJob job)
         {
-            if (job == null) throw new ArgumentNullException("job");
             lock (sync)
             {
                 queue.Remove(job);

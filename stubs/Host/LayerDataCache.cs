@@ -62,7 +62,6 @@ namespace RENDARIO.Applications.Common.Utils
     {
         public static void Serialize(Stream stream, object obj)
         {
-            if (obj == null) throw new ArgumentNullException("obj");
             new System.Runtime.Serialization.DataContractSerializer(obj.GetType()).WriteObject(stream, obj);
         }
 

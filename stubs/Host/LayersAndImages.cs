@@ -31,11 +31,6 @@ namespace Rendario.Applications.Perseus.Host
             lock (layers) if (!layers.Contains(layer)) layers.Add(layer);
         }
 
-        public bool RemoveLayer(ILayer layer)
-        {
-            lock (layers) return layers.Remove(layer);
-        }
-
         /// <summary>Makes a new tile layer of the plug-in, lets its tile layer manager fill it, and adds it.</summary>
         public TileLayer CreateTileLayer(Guid pluginGuid, string displayName, int columns, int rows)
         {

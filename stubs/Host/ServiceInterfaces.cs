@@ -83,7 +83,6 @@ namespace Rendario.Applications.Perseus.Plugin.Interfaces.Services
         public long SpaceNeeded { get; private set; }
         public long AvailableSpace { get; private set; }
         public long DataSize { get; private set; }
-        public bool IsSufficient { get { return AvailableSpace >= SpaceNeeded; } }
     }
 
     public partial interface ILayersManagerService

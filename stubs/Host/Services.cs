@@ -70,7 +70,6 @@ namespace Rendario.Applications.Perseus.Host
 
         public IDisposable Lock(object key)
         {
-            if (key == null) throw new ArgumentNullException("key");
             bool first;
             lock (sync)
             {
@@ -171,7 +170,6 @@ namespace Rendario.Applications.Perseus.Host
 
         public virtual void StoreLayerData(Guid pluginGuid, string fileSystemLocation, ITileLayer layer, object data)
         {
-            if (layer == null) throw new ArgumentNullException("layer");
             lock (layerData) layerData[Tuple.Create(pluginGuid, layer.Guid)] = data;
         }
 

@@ -29,12 +29,8 @@ namespace Rendario.Applications.SAL
 
         public int BitsPerPixel { get; private set; }
 
-        public int BytesPerPixel { get { return BitsPerPixel / 8; } }
-
         /// <summary>The pixel buffer; null once disposed.</summary>
         public byte[] Pixels { get; private set; }
-
-        public bool IsDisposed { get { return Pixels == null; } }
 
         public void Dispose()
         {

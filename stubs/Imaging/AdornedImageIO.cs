@@ -13,7 +13,6 @@ namespace Rendario.Imaging.IO
     {
         public static void Save(string path, AdornedImage image)
         {
-            if (image == null) throw new ArgumentNullException("image");
             if (image.Pixels == null) throw new ObjectDisposedException("image");
             int samples = image.BitsPerPixel == 24 ? 3 : 1;
             int bitsPerSample = image.BitsPerPixel / samples;

@@ -339,7 +339,6 @@ namespace Rendario.Applications.SAL.Imaging
         /// <summary>Attaches the detector (its type and settings) to the quad.</summary>
         public void SetDetector(BeamType beamType, Detector detector, int quad)
         {
-            if (detector == null) throw new ArgumentNullException("detector");
             Check(beamType, detector.DetectorType, quad);
             lock (sync) attached[Key(beamType, quad)] = detector.Clone();
         }

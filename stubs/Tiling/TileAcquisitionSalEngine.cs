@@ -61,8 +61,6 @@ namespace Rendario.TileAcquisition.SalEngine
 
         public void Run(TileSetDefinition definition, string tempFolder, string projectFolder)
         {
-            if (definition == null) throw new ArgumentNullException("definition");
-            if (string.IsNullOrEmpty(tempFolder)) throw new ArgumentNullException("tempFolder");
             lock (sync)
             {
                 if (state == TileAcquisitionState.Running || state == TileAcquisitionState.Stopping)

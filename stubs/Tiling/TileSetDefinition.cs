@@ -111,7 +111,6 @@ namespace RENDARIO.Applications.Tiling.Framework
     {
         public static ITileAcquisition CreateTileAcquisitionEngine(Type engineType)
         {
-            if (engineType == null) throw new ArgumentNullException("engineType");
             if (!typeof(ITileAcquisition).IsAssignableFrom(engineType) || engineType.IsAbstract)
                 throw new ArgumentException("Not a tile acquisition engine type: " + engineType.FullName, "engineType");
             return (ITileAcquisition)Activator.CreateInstance(engineType);

@@ -26,7 +26,6 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Length FromMicrometers(double um) { return new Length(um * 1e-6); }
 
-        public static Length FromNanometers(double nm) { return new Length(nm * 1e-9); }
 
         public double Meters { get { return meters; } }
 

@@ -53,7 +53,6 @@ namespace Rendario.Types
 
         protected void Set(double v, TUnit unit)
         {
-            if (unit == null) throw new ArgumentNullException("unit");
             value = unit.ToSI(v);
             rawUnit = unit.Symbol;
         }
