@@ -103,6 +103,9 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
                 Assert.Equal(1.0, engine.Progress);
                 var images = (ImageDataService)s.Service<IImageDataService>();
                 Assert.Equal(3 + 6 * 2, images.TileImageFiles.Distinct().Count());
+                // Each tile of a layer was imaged at its own stage position: no two are alike.
+                var gridImages = images.TileImageFiles.Where(f => f.Contains(grid.Guid.ToString()) && f.Contains("_ch0_"));
+                Assert.Equal(6, gridImages.Select(f => Convert.ToBase64String(File.ReadAllBytes(f))).Distinct().Count());
                 Assert.All(images.TileImageFiles, f => Assert.True(File.Exists(f) && f.StartsWith(s.ProjectFolder)));
                 for (int channel = 0; channel < 2; channel++)
                     Assert.True(images.HasTileImage(grid.Guid, 1, 2, 0, channel, 0));
