@@ -73,35 +73,17 @@ namespace Rendario.TileAcquisition.SalEngine
             worker.Start();
         }
 
-        /// <summary>Ends after the current tile; with nothing running, reports Stopped at once.</summary>
+        /// <summary>Ends the running acquisition after the current tile; with nothing running it does nothing.</summary>
         public void Stop()
         {
             lock (sync)
             {
-                if (state == TileAcquisitionState.Running)
-                {
-                    stopRequested = true;
-                    state = TileAcquisitionState.Stopping;
-                }
-                else if (state == TileAcquisitionState.Stopping)
-                {
-                    return;
-                }
-                else
-                {
-                    stopRequested = false;
-                }
+                if (state != TileAcquisitionState.Running) return;
+                stopRequested = true;
+                state = TileAcquisitionState.Stopping;
             }
 
-            if (stopRequested)
-            {
-                Raise(TileAcquisitionStateChanged, new StateChangedEventArgs(TileAcquisitionState.Running, TileAcquisitionState.Stopping));
-            }
-            else
-            {
-                SetState(TileAcquisitionState.Stopped);
-                Raise(Stopped, EventArgs.Empty);
-            }
+            Raise(TileAcquisitionStateChanged, new StateChangedEventArgs(TileAcquisitionState.Running, TileAcquisitionState.Stopping));
         }
 
         private void Acquire(TileSetDefinition definition, string tempFolder)
