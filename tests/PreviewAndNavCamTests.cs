@@ -186,11 +186,14 @@ public class PreviewAndNavCamTests
         using var started = new StartedPlugin();
         var engine = started.Plugin.NavCamJobEngine;
         var failed = new ManualResetEvent(false);
+        var idle = new ManualResetEvent(false);
         engine.Error += (s, e) => failed.Set();
+        engine.StateChanged += (s, e) => { if (engine.State == JobState.Idle) idle.Set(); };
         engine.QuadToAcquire = 9;
         started.Plugin.NavCamManager.GrabNavCamImageAsync();
         Assert.True(failed.WaitOne(TimeSpan.FromSeconds(30)));
-        Assert.Equal(JobState.Idle, engine.State);
+        // The engine returns to idle right after raising Error.
+        Assert.True(idle.WaitOne(TimeSpan.FromSeconds(30)));
         Assert.Equal(0.0, engine.Progress);
 
         // A file blocks the Navigation folder: the import fails, the temp file still goes.

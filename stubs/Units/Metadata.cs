@@ -1,7 +1,7 @@
 // Stand-in for the host's metadata enums (Rendario.Common.Metadata): the beam types and the vacuum modes.
 namespace Rendario.Common.Metadata
 {
-    /// <summary>The beams a microscope can have. ElectronBeam/Sem, IonBeam/FIB and IR are other names of the same values.</summary>
+    /// <summary>The beams a microscope can have. ElectronBeam/Sem, IonBeam and IR are other names of the same values.</summary>
     public enum BeamType
     {
         None = 0,
@@ -12,17 +12,13 @@ namespace Rendario.Common.Metadata
         ElectronBeam = Electron,
         Sem = Electron,
         IonBeam = Ion,
-        FIB = Ion,
         IR = Infrared,
     }
 
     /// <summary>The vacuum modes of the chamber.</summary>
     public enum VacuumMode
     {
-        Unknown = 0,
         HighVacuum = 1,
-        LowVacuum = 2,
-        Environmental = 3,
-        LoadLock = 4,
+        LoadLock = 2,
     }
 }
