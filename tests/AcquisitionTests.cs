@@ -145,31 +145,32 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
         {
             using (var s = new StartedPlugin())
             {
-                var layer = Layer(s, "Mine", 2, 2);
-                layer.AddChannel(layer.CreateChannel(0, 255));
+                var layer = Layer(s, "Mine", 3, 2);
                 var foreign = Layer(s, "Foreign", 1, 1);
                 foreign.PluginGuid = Guid.NewGuid();
                 var done = Layer(s, "Done", 1, 1);
                 done.Tiles[0, 0].Queued = false;
 
                 // Held by someone else, the system lock keeps the engine from starting the jobs.
-                using (s.Service<ISystemLockService>().Lock(new object()))
-                {
-                    Request(s, layer.Guid, foreign.Guid, done.Guid, Guid.NewGuid());
-                    Request(s, layer.Guid);
-                    var job = (XtTileSetAcquistionJob)Assert.Single(Director(s).QueuedJobs);
-                    Assert.Equal("Acquire Mine", job.DisplayName);
-                    Assert.Equal(layer.Guid, job.TileLayerGuid);
-                    long acquired, whole;
-                    s.Plugin.TileLayerManager.EstimateDataSize(layer, out acquired, out whole);
-                    Assert.True(whole > 0);
-                    Assert.Equal(whole - acquired, job.DataSpaceNeeded);
-                    Director(s).ClearQueue();
-                }
+                var held = s.Service<ISystemLockService>().Lock(new object());
+                Request(s, layer.Guid, foreign.Guid, done.Guid, Guid.NewGuid());
+                Request(s, layer.Guid);
+                var job = (XtTileSetAcquistionJob)Assert.Single(Director(s).QueuedJobs);
+                Assert.Equal("Acquire Mine", job.DisplayName);
+                Assert.Equal(layer.Guid, job.TileLayerGuid);
+                long acquired, whole;
+                s.Plugin.TileLayerManager.EstimateDataSize(layer, out acquired, out whole);
+                Assert.True(whole > 0);
+                Assert.Equal(whole - acquired, job.DataSpaceNeeded);
+
+                // Once the lock is released, the queued job starts by itself.
+                RunToEnd(s, held.Dispose);
+                Assert.True(layer.AllTilesAreAcquired);
 
                 // A failure while handling the request is shown and nothing is queued.
-                Params(s, layer).Quads.Add(null);
-                Request(s, layer.Guid);
+                var broken = Layer(s, "Broken", 1, 1);
+                Params(s, broken).Quads.Add(null);
+                Request(s, broken.Guid);
                 Assert.Empty(Director(s).QueuedJobs);
                 var shown = ((MessageService)s.Service<IMessageService>()).Messages.Single();
                 Assert.Equal("Acquisition Request Error", shown.Caption);
@@ -271,18 +272,21 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
 
                 var rotated = Layer(s, "Rotated", 2, 1);
                 Sal.Beams.ElectronBeam.ScanRotation.TargetValue = new QAngle((XtMicroscopeManager.ScanRotationWarningBounds + 1) * Math.PI / 180);
-                var warnings = new List<string>();
-                bool accept = false;
-                engine.Warning += (o, e) => { warnings.Add(e.Message); e.CanContinue = accept; };
+                // The director asks the warning through the message service; No ends the job.
+                var messages = (MessageService)s.Service<IMessageService>();
+                Func<ShownMessage[]> warnings = () => messages.Messages.Where(m => m.Image == ShowMessageImage.Warning).ToArray();
+                messages.Answer = ShowMessageResult.No;
                 RunToEnd(s, () => Request(s, rotated.Guid));
                 Assert.Equal(2, stopped);
-                Assert.StartsWith("Scan rotation is too high", Assert.Single(warnings));
+                var warning = Assert.Single(warnings());
+                Assert.StartsWith("Scan rotation is too high", warning.Message);
+                Assert.Equal(ShowMessageButtons.YesNo, warning.Buttons);
                 Assert.False(rotated.HasAcquiredTiles);
                 AssertIdleAndUnlocked(s, rotated);
 
-                accept = true;
+                messages.Answer = ShowMessageResult.Yes;
                 RunToEnd(s, () => Request(s, rotated.Guid));
-                Assert.Equal(2, warnings.Count);
+                Assert.Equal(2, warnings().Length);
                 Assert.True(rotated.AllTilesAreAcquired);
             }
         }
@@ -292,16 +296,30 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
         {
             using (var s = new StartedPlugin())
             {
-                Exception error = null;
-                var failed = new ManualResetEvent(false);
-                s.Plugin.TileAcquisitionJobEngine.Error += (o, e) => { error = e.GetException(); failed.Set(); };
+                var errors = new List<Exception>();
+                var failed = new SemaphoreSlim(0);
+                s.Plugin.TileAcquisitionJobEngine.Error += (o, e) => { errors.Add(e.GetException()); failed.Release(); };
                 var layer = Layer(s, "Far away", 2, 1);
                 layer.Origin = new BasePosition(BaseLength.FromMeters(5), BaseLength.FromMeters(5), layer.Origin.Z);
                 RunToEnd(s, () => Request(s, layer.Guid));
-                Assert.True(failed.WaitOne(TimeSpan.FromSeconds(5)));
-                Assert.IsType<ArgumentOutOfRangeException>(error);
+                Assert.True(failed.Wait(TimeSpan.FromSeconds(5)));
+                Assert.IsType<ArgumentOutOfRangeException>(Assert.Single(errors));
                 Assert.False(layer.HasAcquiredTiles);
                 AssertIdleAndUnlocked(s, layer);
+
+                // A tile the project cannot store (a file stands where the layer's tile folder goes)
+                // is reported once; the next layer is acquired.
+                var blocked = Layer(s, "Blocked", 2, 1);
+                var next = Layer(s, "Next", 2, 1);
+                Directory.CreateDirectory(Path.Combine(s.ProjectFolder, "Tiles"));
+                File.WriteAllText(Path.Combine(s.ProjectFolder, "Tiles", blocked.Guid.ToString()), "");
+                RunToEnd(s, () => Request(s, blocked.Guid, next.Guid));
+                Assert.True(failed.Wait(TimeSpan.FromSeconds(5)));
+                Assert.IsAssignableFrom<IOException>(errors[1]);
+                Assert.Equal(2, errors.Count);
+                Assert.True(next.AllTilesAreAcquired);
+                AssertIdleAndUnlocked(s, blocked);
+                AssertIdleAndUnlocked(s, next);
             }
         }
 

@@ -234,7 +234,6 @@ public class TileLayerManagerTests
         s.Manager.SetScanResolution(BeamType.Electron, new ScanResolution(768, 512));
         var layer = NewLayer(s, "Estimate", 3, 1);
         layer.Planes = 2;
-        layer.AddChannel(layer.CreateChannel(0, 255));
         var p = Params(s, layer);
         p.Quads[0].Enabled = p.Quads[2].Enabled = true;
         layer.Tiles[2, 0].Queued = false;

@@ -1,22 +1,30 @@
 // Stand-in for the host application (Perseus): the job director. It queues jobs and starts the
 // first queued job that a handed-in engine can serve and start; when that engine ends the job
 // (Completed, Stopped or Error) it raises JobCompleted and QueuedJobsChanged and starts the next.
+// An engine that ends a job before it is back to Idle takes no job until its StateChanged says Idle.
+// An engine's CanStartChanged makes it try to start; an engine's Warning is asked through the
+// message service.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Rendario.Applications.Perseus.Base.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 
 namespace Rendario.Applications.Perseus.Host
 {
     public partial class JobDirector : IJobDirector
     {
         private readonly object sync = new object();
+        private readonly IMessageService messages;
         private readonly List<IJobEngine> engines = new List<IJobEngine>();
         private readonly List<IJob> queue = new List<IJob>();
         private IJobEngine currentEngine;
         private IJob currentJob;
+        private IJobEngine settling;
         private bool starting;
+
+        public JobDirector(IMessageService messages) { this.messages = messages; }
 
         public event EventHandler<JobEventArgs> JobCompleted;
         public event EventHandler QueuedJobsChanged;
@@ -34,6 +42,21 @@ namespace Rendario.Applications.Perseus.Host
             engine.Completed += (o, e) => OnEngineEnded(engine, null);
             engine.Stopped += (o, e) => OnEngineEnded(engine, null);
             engine.Error += (o, e) => OnEngineEnded(engine, e.GetException());
+            engine.CanStartChanged += (o, e) => TryStart();
+            engine.StateChanged += (o, e) =>
+            {
+                lock (sync)
+                {
+                    if (engine != settling || engine.State != JobState.Idle) return;
+                    settling = null;
+                }
+                TryStart();
+            };
+            engine.Warning += (o, e) =>
+            {
+                var answer = messages.ShowMessage(e.Message, "Warning", ShowMessageButtons.YesNo, ShowMessageImage.Warning);
+                e.CanContinue = answer != ShowMessageResult.No && answer != ShowMessageResult.Cancel;
+            };
         }
 
         public JobState State { get { lock (sync) return currentJob != null ? JobState.Running : JobState.Idle; } }
@@ -92,7 +115,7 @@ namespace Rendario.Applications.Perseus.Host
                     {
                         foreach (var queued in queue)
                         {
-                            engine = engines.FirstOrDefault(e => e.CanServeJob(queued) && e.CanStart);
+                            engine = engines.FirstOrDefault(e => e != settling && e.CanServeJob(queued) && e.CanStart);
                             if (engine != null) { job = queued; break; }
                         }
                         if (job == null) return false;
@@ -140,6 +163,7 @@ namespace Rendario.Applications.Perseus.Host
                 queue.Remove(job);
                 currentJob = null;
                 currentEngine = null;
+                if (engine.State != JobState.Idle) settling = engine;
                 startNext = !starting;
             }
             if (error != null) LastError = error;

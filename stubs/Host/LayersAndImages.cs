@@ -35,6 +35,8 @@ namespace Rendario.Applications.Perseus.Host
         public TileLayer CreateTileLayer(Guid pluginGuid, string displayName, int columns, int rows)
         {
             var layer = new TileLayer(displayName, columns, rows) { PluginGuid = pluginGuid };
+            // The host's new tile layer comes with one channel over the full range of its pixel format.
+            layer.AddChannel(layer.CreateChannel(0, (1 << layer.PixelFormat.BitsPerPixel) - 1));
             var manager = FindManager(layer);
             if (manager != null) manager.OnCreateNewTileLayer(layer, null);
             AddLayer(layer);

@@ -41,10 +41,11 @@ namespace Rendario.Applications.Perseus.Host
             factory.Register<IConfigurationProvider>(configuration);
             factory.Register<ISystemLockService>(new SystemLockService());
             factory.Register<ILayerLockService>(new LayerLockService());
-            factory.Register<IJobDirector>(new JobDirector());
+            var messages = new MessageService();
+            factory.Register<IJobDirector>(new JobDirector(messages));
             factory.Register<ILayersManagerService>(layers);
             factory.Register<IImageDataService>(new ImageDataService(configuration, layers));
-            factory.Register<IMessageService>(new MessageService());
+            factory.Register<IMessageService>(messages);
             factory.Register<IApplicationService>(new ApplicationService(configuration));
             factory.Register<IDispatcherService>(new DispatcherService());
             factory.Register<IAcquisitionRequestService>(new AcquisitionRequestService());

@@ -36,6 +36,8 @@ namespace Rendario.TileAcquisition.SalEngine
         private readonly object sync = new object();
         private TileAcquisitionState state = TileAcquisitionState.Idle;
         private volatile bool stopRequested;
+        private volatile bool inTileAcquired;
+        private Thread worker;
 
         public event EventHandler Started;
         public event EventHandler<StateChangedEventArgs> TileAcquisitionStateChanged;
@@ -61,6 +63,9 @@ namespace Rendario.TileAcquisition.SalEngine
 
         public void Run(TileSetDefinition definition, string tempFolder, string projectFolder)
         {
+            // A TileAcquired subscriber that throws ends the run: a Run it leads to waits for that worker to finish.
+            var previous = worker;
+            if (inTileAcquired && previous != null && previous != Thread.CurrentThread) previous.Join();
             lock (sync)
             {
                 if (state == TileAcquisitionState.Running || state == TileAcquisitionState.Stopping)
@@ -69,7 +74,7 @@ namespace Rendario.TileAcquisition.SalEngine
             }
 
             SetState(TileAcquisitionState.Running);
-            var worker = new Thread(() => Acquire(definition, tempFolder)) { IsBackground = true, Name = "Tile acquisition" };
+            worker = new Thread(() => Acquire(definition, tempFolder)) { IsBackground = true, Name = "Tile acquisition" };
             worker.Start();
         }
 
@@ -159,7 +164,9 @@ namespace Rendario.TileAcquisition.SalEngine
                         var image = microscope.Imaging.ImageDataSourceManager.GetImageDataSource(beamType, quad).GrabImage(grabSettings);
                         string file = Path.Combine(tempFolder, FileName(definition.ImageFilenameFormat, row, column, channel, quad, order));
                         AdornedImageIO.Save(file, image);
+                        inTileAcquired = true;
                         Raise(TileAcquired, new TileAcquiredEventArgs(row, column, channel, file));
+                        inTileAcquired = false;
                     }
 
                     Raise(TileFinish, new TileFinishEventArgs(row, column));
@@ -170,7 +177,9 @@ namespace Rendario.TileAcquisition.SalEngine
             {
                 Log.WriteException("Tile acquisition failed.", "InternalError", LogOriginator, ex);
                 SetState(TileAcquisitionState.Error);
-                RaiseSafely(TileError, new TileErrorEventArgs((uint)tile.Y, (uint)tile.X, ex));
+                // A TileAcquired subscriber that throws has reported its failure itself: no second report.
+                if (!inTileAcquired) RaiseSafely(TileError, new TileErrorEventArgs((uint)tile.Y, (uint)tile.X, ex));
+                inTileAcquired = false;
                 return;
             }
 
