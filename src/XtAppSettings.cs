@@ -105,8 +105,16 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
       // property.
       OnPropertyChanged("PreviewSettings");
 
-      // Only Add and Replace hook new items; handlers on removed or replaced items stay attached,
-      // so those items can still raise PreviewSettings notifications.
+      // Add and Replace hook new items; Remove and Replace unhook the old ones. A Reset has no
+      // old items to unhook.
+      if (e.OldItems != null)
+      {
+        foreach (var acquisitionParameter in e.OldItems)
+        {
+          (acquisitionParameter as XtAcquisitionParameters).PropertyChanged -= PreviewSettings_PropertyChanged;
+        }
+      }
+
       switch (e.Action)
       {
         case NotifyCollectionChangedAction.Replace:

@@ -188,10 +188,11 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
       // Restores the beam type saved at start of work, then the stage position and field width.
       microscopeManager.CurrentBeamType = originalBeamType;
 
-      if (originalPosition != null && microscopeManager.CanRotateStage)
+      // Without stage rotation only X and Y are sent, as when preparing a fiducial.
+      if (originalPosition != null)
       {
         var originalPosition0 = originalPosition.Value;
-        Position position = new Position(originalPosition0.X, originalPosition.Value.Y, originalPosition.Value.Z, originalPosition.Value.R);
+        Position position = microscopeManager.CanRotateStage ? new Position(originalPosition0.X, originalPosition.Value.Y, originalPosition.Value.Z, originalPosition.Value.R) : new Position(originalPosition0.X, originalPosition.Value.Y);
         microscopeManager.MoveTo(lockKey, position);
       }
 

@@ -94,11 +94,14 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
         /// </summary>
         public void Dispose() {
             // Stopping unsubscribes from the data source, so a disposed instance no longer
-            // receives frames.
+            // receives frames; the manager's events are left as well.
             if (this.IsRunning)
             {
                 this.Stop();
             }
+            this.microscopeManager.CurrentBeamTypeChanged -= this.microscopeManager_CurrentBeamTypeChanged;
+            this.microscopeManager.WorkingDistanceLimitsChanged -= this.microscopeManager_WorkingDistanceLimitsChanged;
+            this.microscopeManager.WorkingDistanceChanged -= this.microscopeManager_WorkingDistanceChanged;
         }
 
         #region Acquisition
@@ -122,7 +125,9 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             }
             catch( Exception e ) {
                 // Failures are only logged; IsRunning stays false, so Stop and Dispose do nothing
-                // afterward.
+                // afterward, and the frame handler is detached here.
+                if( this.currentImageDataSource != null )
+                    this.currentImageDataSource.LiveImageUpdate -= currentImageDataSource_LiveImageUpdate;
                 Log.WriteException( "Error in XtLiveImagingSource.Start", "InternalError", "XtLiveImagingSource", e );
             }
         }

@@ -530,6 +530,9 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                 case BeamType.Electron:
                     resolution = SalMicroscope.Beams.ElectronBeam.Scanning.Resolution;
                     break;
+                case BeamType.Infrared:
+                    resolution = SalMicroscope.Beams.InfraredBeam.Scanning.Resolution;
+                    break;
                 default:
                     throw new NotImplementedException("Not implemented for beamtype: " + beamType);
             }

@@ -221,21 +221,27 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                         highResResolution = new ScanResolution(2048, 1768);
                     var grabSettings = new ImageGrabSettings { ScanResolution = highResResolution, ColorDepth = 24, DwellTime = new Time(1.0), NumberOfFrames = 5 };
                     // The current beam type is captured before switching to IR so it can be
-                    // restored after the save.
+                    // restored after the save, or after a failed step.
                     BeamType prevBeamType = microscopeManager.CurrentBeamType;
                     microscopeManager.EnsureSightPosition(BeamType.IR);
-                    // Reads QuadToAcquire on the worker thread, so a change made after Start can
-                    // still affect which quadrant is attached and grabbed.
-                    salMicroscope.Imaging.DetectorManager.AttachDetector(BeamType.IR, DetectorType.Quadrant, QuadToAcquire);
-                    AdornedImage myImage = salMicroscope.Imaging.ImageDataSourceManager.GetImageDataSource(BeamType.IR, QuadToAcquire).GrabImage(grabSettings);
-                    string tempFilename = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".tif");
-                    if (File.Exists(tempFilename)) File.Delete(tempFilename);
-                    AdornedImageIO.Save(tempFilename, myImage);
-                    // The event is queued to the dispatcher from a separate task and not awaited,
-                    // so Completed and the Idle state change can reach listeners before
-                    // ImageAvailable handlers run.
-                    Task.Factory.StartNew(() => dispatcherService.Invoke(new Action(() => OnImageAvailable(tempFilename))));
-                    microscopeManager.EnsureSightPosition(prevBeamType);
+                    try
+                    {
+                        // Reads QuadToAcquire on the worker thread, so a change made after Start can
+                        // still affect which quadrant is attached and grabbed.
+                        salMicroscope.Imaging.DetectorManager.AttachDetector(BeamType.IR, DetectorType.Quadrant, QuadToAcquire);
+                        AdornedImage myImage = salMicroscope.Imaging.ImageDataSourceManager.GetImageDataSource(BeamType.IR, QuadToAcquire).GrabImage(grabSettings);
+                        string tempFilename = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".tif");
+                        if (File.Exists(tempFilename)) File.Delete(tempFilename);
+                        AdornedImageIO.Save(tempFilename, myImage);
+                        // The event is queued to the dispatcher from a separate task and not awaited,
+                        // so Completed and the Idle state change can reach listeners before
+                        // ImageAvailable handlers run.
+                        Task.Factory.StartNew(() => dispatcherService.Invoke(new Action(() => OnImageAvailable(tempFilename))));
+                    }
+                    finally
+                    {
+                        microscopeManager.EnsureSightPosition(prevBeamType);
+                    }
                 }
             }
             catch (Exception exception)

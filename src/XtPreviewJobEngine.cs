@@ -115,8 +115,8 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
         /// <summary>
         /// The order matters. Live imaging is paused before any stage, field-width or beam-shift
-        /// change, and it resumes only after the field width is restored. If the grab or save
-        /// throws, both of those steps are skipped.
+        /// change, and it resumes only after the field width is restored. Both steps also run when
+        /// the grab or save throws.
         /// </summary>
         protected override void AcquireCurrentJob()
         {
@@ -154,9 +154,9 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             microscopeManager.SetBeamShift(this, beam, new SizeLength(0, 0, LinearUnit.Meters));
 
             // retrieve settings
-            XtAcquisitionParameters previewDefinition = null;
+            XtAcquisitionParameters previewDefinition = new XtAcquisitionParameters();
             // The first configured preview entry for this beam wins. If none matches,
-            // previewDefinition stays null and any fallback below that reads it throws.
+            // previewDefinition stays empty and the defaults below apply.
             foreach (XtAcquisitionParameters currentPreview in xtAppSettings.PreviewSettings)
             {
                 if (currentPreview.BeamType == beam)
@@ -190,19 +190,24 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             {
                 numberOfFrames = (uint)((int)previewDefinition.NumberOfFrames);
             }
-            using (var image = microscopeManager.GrabImage(this, beam,
-                                                           resolution,
-                                                           dwell, numberOfFrames))
-                AdornedImageIO.Save(fileName, image);
+            try
+            {
+                using (var image = microscopeManager.GrabImage(this, beam,
+                                                               resolution,
+                                                               dwell, numberOfFrames))
+                    AdornedImageIO.Save(fileName, image);
 
-            // Capture image fov.
-            lastHfw = microscopeManager.Hfw;
+                // Capture image fov.
+                lastHfw = microscopeManager.Hfw;
+            }
+            finally
+            {
+                if (currentHfw != null)
+                    microscopeManager.SetHfw(this, beam, currentHfw);
 
-            if (currentHfw != null)
-                microscopeManager.SetHfw(this, beam, currentHfw);
-
-            // Restart the previously acquiring data source.
-            PopActiveDataSource();
+                // Restart the previously acquiring data source.
+                PopActiveDataSource();
+            }
 
             if (!string.IsNullOrEmpty(fileName))
                 imageDataService.AddPreviewImageToProject(fileName, GetPreviewGroupDescriptor(), GetPosition(), GetHfw());

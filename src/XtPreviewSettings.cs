@@ -32,7 +32,9 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
         void previewSettings_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             // Removals are applied before additions, so a Replace or Move ends with the item
-            // present once. A Reset has no OldItems, so it leaves the mirror unchanged.
+            // present once. A Reset comes from a cleared source and clears the mirror.
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+                PreviewSettings.Clear();
             if (e.OldItems != null)
                 foreach (IXtAcqusitionParameters parameter in e.OldItems)
                     PreviewSettings.Remove(parameter);

@@ -547,9 +547,9 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                     // the preview settings for this beam, when that value is set.
                     ScanResolution wrongAspectRatioResolution = new ScanResolution(1024, 884);
 
-                    XtAcquisitionParameters previewParameters = null;
+                    XtAcquisitionParameters previewParameters = new XtAcquisitionParameters();
                     // Takes the first preview settings entry whose beam type matches the beam of
-                    // the job.
+                    // the job; without one, the empty parameters keep the defaults.
                     foreach(XtAcquisitionParameters p in xtAppSettings.PreviewSettings)
                     {
                         if (p.BeamType == beamType)
@@ -777,7 +777,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                     break;
                 // Spiral walks the outer ring clockwise, then shrinks all four bounds by one and
                 // repeats until they cross. Example with 3 rows and 3 columns: top row
-                // (0,0)(1,0)(2,0), right column (2,1), bottom row (2,2)(1,2), left column
+                // (0,0)(1,0)(2,0), right column (2,1)(2,2), bottom row (1,2), left column
                 // (0,2)(0,1), then the centre (1,1).
                 case AcquisitionOrder.Spiral:
                     int top = 0;
@@ -794,9 +794,9 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                             }
                         }
 
-                        // Runs only between top and bottom exclusive, so it never repeats the
-                        // corner tiles that the top and bottom passes visit.
-                        for (int i = top + 1; i < bottom; i++)
+                        // Runs below the top row down to the bottom row, so a single remaining
+                        // column is walked to its end.
+                        for (int i = top + 1; i <= bottom; i++)
                         {
                             if (jobTileLayer.Tiles[right, i].Queued)
                             {
@@ -804,9 +804,10 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                             }
                         }
 
-                        // The top < bottom guard stops a single remaining row from being walked
-                        // twice, once forward and once back.
-                        for (int i = right; i > left && top < bottom; i--)
+                        // Starts left of the corner the right pass took. The top < bottom guard
+                        // stops a single remaining row from being walked twice, once forward and
+                        // once back.
+                        for (int i = right - 1; i > left && top < bottom; i--)
                         {
                             if (jobTileLayer.Tiles[i, bottom].Queued)
                             {
@@ -1086,7 +1087,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
         /// <summary>
         /// Disposes the acquisition first, then releases any locks still held, whatever the job
-        /// state is.
+        /// state is, and leaves the services' events.
         /// </summary>
         public void Dispose()
         {
@@ -1106,6 +1107,8 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                 this.microscopeLock.Dispose();
                 this.microscopeLock = null;
             }
+            this.microscopeManager.IsConnectedChanged -= MicroscopeManager_IsConnectedChanged;
+            this.systemLockService.IsLockedChanged -= MicroscopeManager_IsLockedChanged;
         }
 
         #endregion

@@ -391,9 +391,8 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             }
 
             // XT function updated to use function with argument to return beam type
-            var parameters = tileLayerDataCache.GetParameters(layer);
-            // Parameters are read with GetParameters, not GetOrCreateParameters, so a layer
-            // without cached parameters fails on the dereferences below.
+            // A layer without cached parameters is estimated with empty ones; none are stored.
+            var parameters = tileLayerDataCache.GetParameters(layer) ?? new XtAcquisitionParameters();
             var beamType = xtMicroscopeManager == null ? BeamType.Electron : xtMicroscopeManager.CurrentBeamType;
             // Without a microscope manager the estimate falls back to electron beam and 1 µs
             // dwell; a dwell stored in the parameters always overrides either source.

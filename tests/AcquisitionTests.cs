@@ -124,6 +124,27 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
         }
 
         [Fact]
+        public void SpiralWalksEveryTileOfAOneColumnInnerRing()
+        {
+            using (var s = new StartedPlugin())
+            {
+                var layer = Layer(s, "Spiral", 3, 4);
+                Params(s, layer).AcquisitionOrder = AcquisitionOrder.Spiral;
+                var tiles = new List<string>();
+                var engine = s.Plugin.TileAcquisitionJobEngine;
+                engine.CurrentActivityDescriptionChanged += (o, e) =>
+                {
+                    if (engine.CurrentActivityDescription.StartsWith("Acquiring tile")) tiles.Add(engine.CurrentActivityDescription.Substring(15));
+                };
+                RunToEnd(s, () => Request(s, layer.Guid));
+
+                // Tiles are "row,column", 1-based.
+                Assert.Equal(new[] { "1,1", "1,2", "1,3", "2,3", "3,3", "4,3", "4,2", "4,1", "3,1", "2,1", "2,2", "3,2" }, tiles);
+                Assert.True(layer.AllTilesAreAcquired);
+            }
+        }
+
+        [Fact]
         public void SleepAndPumpRunWhenEnabled()
         {
             using (var s = new StartedPlugin())
@@ -357,6 +378,11 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
                 s.Plugin.AppSettings.PreviewSettings.First(p => p.BeamType == BeamType.Electron).ScanResolution = new ScanResolution(1024, 884);
                 preview(square);
                 Assert.Equal(new ScanResolution(1024, 1024), scanning.Resolution);
+
+                // No preview settings for the beam: the default preview resolution.
+                s.Plugin.AppSettings.PreviewSettings.Remove(s.Plugin.AppSettings.PreviewSettings.First(p => p.BeamType == BeamType.Electron));
+                preview(square);
+                Assert.Equal(8, images.PreviewImages.Count);
 
                 // A full set leaves the live source stopped.
                 RunToEnd(s, () => Request(s, square.Guid));

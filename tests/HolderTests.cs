@@ -125,6 +125,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
                 calibrated.AcquisitionParameters.BeamType = BeamType.Ion;
                 calibrated.AcquisitionParameters.Hfw = new Length("300 um");
                 Microscope.GetMicroscopeInterface().Positioning.PositioningOptions.UnavailableAxes.ActualValue = StageAxisMask.R;
+                BasePosition start = manager.CurrentStagePosition;
 
                 align.OnStartHolderWork(info, holder, null, false, key);
                 var target = new BasePosition(BaseLength.FromMillimeters(2), BaseLength.FromMillimeters(-1), BaseLength.FromMillimeters(5),
@@ -141,7 +142,8 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
                 Assert.Null(align.AcquireFiducialImage(info, fiducial, key).AcquisitionParameters);
                 Assert.Null(align.OnFinishHolderWork(info, key));
                 Assert.Equal(BeamType.Electron, manager.CurrentBeamType);
-                Assert.Equal(2e-3, manager.CurrentStagePosition.X.Value.Meters, 9);   // no way back without rotation
+                Assert.Equal(start.X, manager.CurrentStagePosition.X);   // back in X and Y without rotation
+                Assert.Equal(start.Y, manager.CurrentStagePosition.Y);
             }
         }
     }

@@ -137,6 +137,8 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
                 shipped.PreviewSettings.Add(new XtParameters());
                 shipped.PreviewSettings.RemoveAt(0);
                 Assert.Equal(shipped.PreviewSettings.Cast<object>(), started.Plugin.PreviewSettings.PreviewSettings.Cast<object>());
+                shipped.PreviewSettings.Clear();
+                Assert.Empty(started.Plugin.PreviewSettings.PreviewSettings);
             }
         }
     }

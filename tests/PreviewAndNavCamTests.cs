@@ -65,6 +65,11 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
             Assert.Equal(Acquiring, live.GetState());
             Assert.Equal(100e-6, started.Manager.Hfw.Meters, 12);
             Assert.Equal(0.0, Sal.Beams.ElectronBeam.BeamShift.TargetValue.X.Value);
+
+            // A failing grab (no image of zero height) still restores the width and the live source.
+            Preview(started, new XtAcquisitionParameters { Hfw = new T.Length(30e-6), ScanResolution = new ScanResolution(1024, 0) });
+            Assert.Equal(100e-6, started.Manager.Hfw.Meters, 12);
+            Assert.Equal(Acquiring, live.GetState());
         }
 
         [Fact]
@@ -88,6 +93,11 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
             Assert.Same(XtPreviewJobEngine.IonPreviewGroupDescriptor, image.PreviewGroup);
             Assert.Equal(200e-6, image.Hfw.Meters, 12);
             Assert.Equal(Idle, Sal.Imaging.ImageDataSourceManager.GetDefaultImageDataSource(BeamType.Ion).GetState());
+
+            // No preview settings for the beam: the default.
+            started.Plugin.AppSettings.PreviewSettings.Remove(ionSettings);
+            Preview(started, new XtAcquisitionParameters { BeamType = BeamType.Ion });
+            Assert.Equal(4, Images(started).PreviewImages.Count);
         }
 
         [Fact]

@@ -254,6 +254,12 @@ public class TileLayerManagerTests
         p.AutoContrastBrightnessEnabled = true;
         p.WorkingDistanceOption = WorkingDistanceOption.AutoFocus;
         Assert.InRange(m.EstimateAcquisitionTime(layer).TotalSeconds, 19.256, 19.260);
+
+        // A layer without parameters: the microscope's dwell, one frame.
+        var bare = OwnLayer(s, "Bare");
+        bare.TilePixelWidth = 768;
+        bare.TilePixelHeight = 512;
+        Assert.InRange(m.EstimateAcquisitionTime(bare).TotalSeconds, 0.931, 0.934);
     }
 
     [Fact]
