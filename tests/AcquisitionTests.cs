@@ -61,6 +61,17 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
             s.Service<IAcquisitionRequestService>().RequestAcquisition(layers);
         }
 
+        /// <summary>The tiles the engine goes on to acquire, as "row,column" (1-based), in order.</summary>
+        private static List<string> TilesAcquired(XtTileAcquisitionJobEngine engine)
+        {
+            var tiles = new List<string>();
+            engine.CurrentActivityDescriptionChanged += (o, e) =>
+            {
+                if (engine.CurrentActivityDescription.StartsWith("Acquiring tile")) tiles.Add(engine.CurrentActivityDescription.Substring(15));
+            };
+            return tiles;
+        }
+
         private static void AssertIdleAndUnlocked(StartedPlugin s, ITileLayer layer)
         {
             Assert.Equal(JobState.Idle, s.Plugin.TileAcquisitionJobEngine.State);
@@ -89,12 +100,8 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
 
                 var engine = s.Plugin.TileAcquisitionJobEngine;
                 var jobs = new List<string>();
-                var tiles = new List<string>();
+                var tiles = TilesAcquired(engine);
                 Director(s).JobCompleted += (o, e) => jobs.Add(e.Job.DisplayName);
-                engine.CurrentActivityDescriptionChanged += (o, e) =>
-                {
-                    if (engine.CurrentActivityDescription.StartsWith("Acquiring tile")) tiles.Add(engine.CurrentActivityDescription.Substring(15));
-                };
                 RunToEnd(s, () => Request(s, open.Guid, grid.Guid));
 
                 Assert.Equal(new[] { "Acquire Open", "Acquire Grid" }, jobs);
@@ -130,12 +137,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Tests
             {
                 var layer = Layer(s, "Spiral", 3, 4);
                 Params(s, layer).AcquisitionOrder = AcquisitionOrder.Spiral;
-                var tiles = new List<string>();
-                var engine = s.Plugin.TileAcquisitionJobEngine;
-                engine.CurrentActivityDescriptionChanged += (o, e) =>
-                {
-                    if (engine.CurrentActivityDescription.StartsWith("Acquiring tile")) tiles.Add(engine.CurrentActivityDescription.Substring(15));
-                };
+                var tiles = TilesAcquired(s.Plugin.TileAcquisitionJobEngine);
                 RunToEnd(s, () => Request(s, layer.Guid));
 
                 // Tiles are "row,column", 1-based.
