@@ -14,7 +14,6 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
         public ScanResolutionOption(ScanResolution resolution)
             : this(resolution, true)
         {
-            ;
         }
 
         public ScanResolutionOption(ScanResolution resolution, bool enabled)
@@ -35,7 +34,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             set;
         }
 
-#region IEquatable<ScanResolutionOption> Members
+#region Equality members
 
         /// <summary>
         /// Indicates whether the current object is equal to another object of the same type.

@@ -168,10 +168,9 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                     throw new NotImplementedException("Not implemented for beamtype: " + beamType);
             }
 
-            // Despite its name, this variable holds the scan resolution and is used only for the
-            // aspect ratio.
-            var scanRotation = this.GetScanResolution(beamType);
-            var height = width * scanRotation.Height / scanRotation.Width;
+            // The scan resolution is used only for the aspect ratio.
+            var scanResolution = this.GetScanResolution(beamType);
+            var height = width * scanResolution.Height / scanResolution.Width;
 
             var fovWidth = Perseus.Base.Types.Length.FromMeters(width);
             var fovHeight = Perseus.Base.Types.Length.FromMeters(height);
@@ -1101,9 +1100,9 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             Perseus.Base.Types.Length hfw = this.GetHfw(beamType).ToBase();
             // TotalHfw is saved before TileHfw is set and restored afterwards, in case the tile
             // setter changes it.
-            Perseus.Base.Types.Length tilehfw = tileLayer.TotalHfw;
+            Perseus.Base.Types.Length totalHfw = tileLayer.TotalHfw;
             tileLayer.TileHfw = hfw;
-            tileLayer.TotalHfw = tilehfw;
+            tileLayer.TotalHfw = totalHfw;
             ScanResolution scanResolution = this.GetScanResolution(beamType);
             parameters.ScanResolution = scanResolution;
             tileLayer.TilePixelWidth = scanResolution.Width;
@@ -1351,7 +1350,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
         public event EventHandler AvailableAxesChanged;
         #endregion
 
-        #region ISarConfiguration methods
+        #region IDisposable and IVacuum implementation
 
         /// <summary>
         /// Stops and disposes the connection timers.

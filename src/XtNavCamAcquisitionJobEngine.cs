@@ -210,11 +210,10 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                     ScanResolution highResResolution = new ScanResolution(0,0);
                     if (salMicroscope.Beams.InfraredBeam.Scanning.IsAvailable == true)
                     {
-                        var res = salMicroscope.Beams.InfraredBeam.Scanning.Resolutions;
-                        foreach (var val in res)
+                        foreach (var resolution in salMicroscope.Beams.InfraredBeam.Scanning.Resolutions)
                         {
-                            if (val.Width > highResResolution.Width)
-                                highResResolution = val;
+                            if (resolution.Width > highResResolution.Width)
+                                highResResolution = resolution;
                         }
                     }
                     else

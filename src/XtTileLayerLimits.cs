@@ -188,7 +188,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             // Subscribed last, after the limits are initialised, so a BeamType change can only
             // trigger a refresh on a fully built object. A null acquisitionParameters throws at
             // the BeamType read in UpdateBeamSpecificProperties, before reaching this line.
-            acquisitionParameters.PropertyChanged += layer_PropertyChanged;
+            acquisitionParameters.PropertyChanged += AcquisitionParameters_PropertyChanged;
         }
         #endregion
 
@@ -224,7 +224,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
             if (acquisitionParameters != null)
             {
-                acquisitionParameters.PropertyChanged -= layer_PropertyChanged;
+                acquisitionParameters.PropertyChanged -= AcquisitionParameters_PropertyChanged;
             }
         }
 
@@ -236,7 +236,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
         /// Reacts only to a BeamType change; every other acquisition-parameter change leaves the
         /// limits untouched.
         /// </summary>
-        private void layer_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void AcquisitionParameters_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // get the limits of the new beam type
             if (e.PropertyName.Equals("BeamType"))
@@ -250,30 +250,30 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             // A null BeamType becomes the default enum value, and the same mapping is used in
             // every microscope handler, so events are filtered against the same beam that was
             // queried here.
-            var beamForType = acquisitionParameters.BeamType.GetValueOrDefault();
+            var beamType = acquisitionParameters.BeamType.GetValueOrDefault();
             // Live limits are read only when the manager exists, is connected and offers this
             // beam; otherwise the fixed defaults below apply, so a disconnected microscope still
             // yields usable ranges.
             if (microscopeManager != null 
                 && microscopeManager.IsConnected
-                && microscopeManager.AvailableBeams.Contains(beamForType))
+                && microscopeManager.AvailableBeams.Contains(beamType))
             {
-                Limits<Rendario.Types.Length> hfwLimits = microscopeManager.GetHfwLimits(beamForType);
+                Limits<Rendario.Types.Length> hfwLimits = microscopeManager.GetHfwLimits(beamType);
                 TileHfwMin = hfwLimits.Min.ToBase();
                 TileHfwMax = hfwLimits.Max.ToBase();
 
-                Limits<Rendario.Types.Length> wdLimits = microscopeManager.GetWorkingDistanceLimits(beamForType);
+                Limits<Rendario.Types.Length> wdLimits = microscopeManager.GetWorkingDistanceLimits(beamType);
                 WorkingDistanceMin = wdLimits.Min.ToBase();
                 WorkingDistanceMax = wdLimits.Max.ToBase();
 
-                Limits<Dwell> dwellLimits = microscopeManager.GetDwellTimeLimits(beamForType);
+                Limits<Dwell> dwellLimits = microscopeManager.GetDwellTimeLimits(beamType);
                 DwellTimeMinSeconds = dwellLimits.Min.GetValue(TimeUnit.Seconds);
                 DwellTimeMaxSeconds = dwellLimits.Max.GetValue(TimeUnit.Seconds);
 
-                if (microscopeManager.GetLineIntegrationSupported(beamForType))
+                if (microscopeManager.GetLineIntegrationSupported(beamType))
                 {
                     LineIntegrationSupported = true;
-                    Limits<int> lineIntegrationLimits = microscopeManager.GetLineIntegrationLimits(beamForType);
+                    Limits<int> lineIntegrationLimits = microscopeManager.GetLineIntegrationLimits(beamType);
                     LineIntegrationMin = lineIntegrationLimits.Min;
                     LineIntegrationMax = lineIntegrationLimits.Max;
                 }
@@ -284,10 +284,10 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                     LineIntegrationSupported = false;
                 }
 
-                if (microscopeManager.GetScanInterlacingSupported(beamForType))
+                if (microscopeManager.GetScanInterlacingSupported(beamType))
                 {
                     ScanInterlacingSupported = true;
-                    Limits<int> scanInterlacingLimits = microscopeManager.GetScanInterlacingLimits(beamForType);
+                    Limits<int> scanInterlacingLimits = microscopeManager.GetScanInterlacingLimits(beamType);
                     ScanInterlacingMin = scanInterlacingLimits.Min;
                     ScanInterlacingMax = scanInterlacingLimits.Max;
                 }

@@ -43,29 +43,29 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Import
 
             TileLayer layerItem = item as TileLayer;
 
-            var newAcqusitionPArameters = new Manager.XtAcquisitionParameters();
+            var newParameters = new Manager.XtAcquisitionParameters();
             XtAcquisitionParameters oldParameters = (XtAcquisitionParameters)layerItem.CompatibilityAcquisitionParameters;
             if (oldParameters != null)
             {
-                newAcqusitionPArameters.Hfw = oldParameters.Hfw;
-                newAcqusitionPArameters.AutoContrastBrightnessEnabled = oldParameters.AutoContrastBrightnessEnabled;
-                newAcqusitionPArameters.BeamCurrent = oldParameters.BeamCurrent;
-                newAcqusitionPArameters.BeamHighVoltage = oldParameters.BeamHighVoltage;
-                newAcqusitionPArameters.BeamStigmation = oldParameters.BeamStigmation;
-                newAcqusitionPArameters.BeamTiltCorrection = oldParameters.BeamTiltCorrection;
-                newAcqusitionPArameters.BeamType = oldParameters.BeamType;
-                newAcqusitionPArameters.DwellTime = oldParameters.DwellTime;
-                newAcqusitionPArameters.FixedWorkingDistance = oldParameters.FixedWorkingDistance;
-                newAcqusitionPArameters.LineIntegration = oldParameters.LineIntegration;
-                newAcqusitionPArameters.ScanInterlacing = oldParameters.ScanInterlacing;
-                newAcqusitionPArameters.WorkingDistanceOption = oldParameters.WorkingDistanceOption;
+                newParameters.Hfw = oldParameters.Hfw;
+                newParameters.AutoContrastBrightnessEnabled = oldParameters.AutoContrastBrightnessEnabled;
+                newParameters.BeamCurrent = oldParameters.BeamCurrent;
+                newParameters.BeamHighVoltage = oldParameters.BeamHighVoltage;
+                newParameters.BeamStigmation = oldParameters.BeamStigmation;
+                newParameters.BeamTiltCorrection = oldParameters.BeamTiltCorrection;
+                newParameters.BeamType = oldParameters.BeamType;
+                newParameters.DwellTime = oldParameters.DwellTime;
+                newParameters.FixedWorkingDistance = oldParameters.FixedWorkingDistance;
+                newParameters.LineIntegration = oldParameters.LineIntegration;
+                newParameters.ScanInterlacing = oldParameters.ScanInterlacing;
+                newParameters.WorkingDistanceOption = oldParameters.WorkingDistanceOption;
                 // The interpolation data is cloned so the new parameters do not share a mutable
                 // object with the old layer's.
-                newAcqusitionPArameters.WdInterpolationData = oldParameters.WdInterpolationData != null ? (WdInterpolationData)oldParameters.WdInterpolationData.Clone() : null;
-                newAcqusitionPArameters.NumberOfFrames = oldParameters.NumberOfFrames;
-                newAcqusitionPArameters.ScanResolution = oldParameters.ScanResolution;
-                newAcqusitionPArameters.LensMode = oldParameters.LensMode;
-                newAcqusitionPArameters.DetectorSettings = oldParameters.DetectorSettings;
+                newParameters.WdInterpolationData = oldParameters.WdInterpolationData != null ? (WdInterpolationData)oldParameters.WdInterpolationData.Clone() : null;
+                newParameters.NumberOfFrames = oldParameters.NumberOfFrames;
+                newParameters.ScanResolution = oldParameters.ScanResolution;
+                newParameters.LensMode = oldParameters.LensMode;
+                newParameters.DetectorSettings = oldParameters.DetectorSettings;
             }
 
             // Converted layers treat zero-valued pixels as transparent.
@@ -78,7 +78,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Import
                 PluginGuid,
                 fileSystemLocation,
                 Adapters.CreateAdapter(layerItem),
-                newAcqusitionPArameters
+                newParameters
             );
 
             layerItem.CompatibilityAcquisitionParameters = null;
