@@ -195,12 +195,9 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
       set
       {
-        var oldValue = navCamIsExternal;
-        var newValue = value;
-
         // Nullable comparison treats null and false as different, so switching between them raises
         // a notification.
-        if (oldValue != newValue)
+        if (navCamIsExternal != value)
         {
           navCamIsExternal = value;
           OnPropertyChanged("NavCamIsExternal");

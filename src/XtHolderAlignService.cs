@@ -118,8 +118,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             // not sent to the stage.
             if (!microscopeManager.CanRotateStage)
             {
-              var position0 = position.Value;
-              newPosition = new Position(position0.X, position.Value.Y);
+              newPosition = new Position(position.Value.X, position.Value.Y);
             }
             else
             {
@@ -191,8 +190,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
       // Without stage rotation only X and Y are sent, as when preparing a fiducial.
       if (originalPosition != null)
       {
-        var originalPosition0 = originalPosition.Value;
-        Position position = microscopeManager.CanRotateStage ? new Position(originalPosition0.X, originalPosition.Value.Y, originalPosition.Value.Z, originalPosition.Value.R) : new Position(originalPosition0.X, originalPosition.Value.Y);
+        Position position = microscopeManager.CanRotateStage ? new Position(originalPosition.Value.X, originalPosition.Value.Y, originalPosition.Value.Z, originalPosition.Value.R) : new Position(originalPosition.Value.X, originalPosition.Value.Y);
         microscopeManager.MoveTo(lockKey, position);
       }
 

@@ -229,39 +229,39 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
             // Unlike the boolean settings above, these keys are optional: ReadLinearProperty and
             // ReadAngleProperty return the default when the key is missing.
-            XAxisTolerance = ReadLinearProperty(settings, "XAxisTolerance", new Length(0.1, LinearUnit.Micrometers));
-            YAxisTolerance = ReadLinearProperty(settings, "YAxisTolerance", new Length(0.1, LinearUnit.Micrometers));
-            ZAxisTolerance = ReadLinearProperty(settings, "ZAxisTolerance", new Length(0.1, LinearUnit.Micrometers));
-            StageAngleTolerance = ReadAngleProperty(settings, "StageAngleTolerance", new Angle(0.01f, AngleUnit.Degrees));
-            ScanRotationAngleTolerance = ReadAngleProperty(settings, "ScanRotationAngleTolerance", new Angle(0, AngleUnit.Degrees));
-            ATTolerance = ReadAngleProperty(settings, "ATTolerance", new Angle(0.01f, AngleUnit.Degrees));
-            BTTolerance = ReadAngleProperty(settings, "BTTolerance", new Angle(0.01f, AngleUnit.Degrees));
+            XAxisTolerance = ReadLinearProperty(settings, "XAxisTolerance", XAxisTolerance);
+            YAxisTolerance = ReadLinearProperty(settings, "YAxisTolerance", YAxisTolerance);
+            ZAxisTolerance = ReadLinearProperty(settings, "ZAxisTolerance", ZAxisTolerance);
+            StageAngleTolerance = ReadAngleProperty(settings, "StageAngleTolerance", StageAngleTolerance);
+            ScanRotationAngleTolerance = ReadAngleProperty(settings, "ScanRotationAngleTolerance", ScanRotationAngleTolerance);
+            ATTolerance = ReadAngleProperty(settings, "ATTolerance", ATTolerance);
+            BTTolerance = ReadAngleProperty(settings, "BTTolerance", BTTolerance);
         }
 
         /// <summary>
         /// Parses a configured length such as "0.2 um". A NaN value throws; a value without a unit
         /// is taken as meters, so "0.0000001" means 0.1 µm.
         /// </summary>
-        private static Length ReadLinearProperty(AppSettingsSection myDllConfigAppSettings, string propertyName, Length defaultValue)
+        private static Length ReadLinearProperty(AppSettingsSection appSettings, string propertyName, Length defaultValue)
         {
-            if (myDllConfigAppSettings.Settings[propertyName] != null)
+            if (appSettings.Settings[propertyName] != null)
             {
-                double xAxisToleranceValue;
-                LinearUnit xAxisToleranceUnit;
-                Length.ParseForValueAndUnit(myDllConfigAppSettings.Settings[propertyName].Value, out xAxisToleranceValue, out xAxisToleranceUnit);
-                if (Double.IsNaN(xAxisToleranceValue))
+                double value;
+                LinearUnit unit;
+                Length.ParseForValueAndUnit(appSettings.Settings[propertyName].Value, out value, out unit);
+                if (Double.IsNaN(value))
                 {
                     throw new Exception("Incorrect value of " + propertyName + " in the XT plugin configuration file");
                 }
 
                 // A missing unit falls back to meters. Any value given without a unit must
                 // therefore be written in meters.
-                if (xAxisToleranceUnit == null)
+                if (unit == null)
                 {
-                    xAxisToleranceUnit = LinearUnit.Meters;
+                    unit = LinearUnit.Meters;
                 }
 
-                return new Length(xAxisToleranceValue, xAxisToleranceUnit);
+                return new Length(value, unit);
             }
 
             return defaultValue;
@@ -271,24 +271,24 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
         /// Parses a configured angle. A NaN value throws; a value without a unit is taken as
         /// degrees, so "0.01" means 0.01°.
         /// </summary>
-        private static Angle ReadAngleProperty(AppSettingsSection myDllConfigAppSettings, string propertyName, Angle defaultValue)
+        private static Angle ReadAngleProperty(AppSettingsSection appSettings, string propertyName, Angle defaultValue)
         {
-            if (myDllConfigAppSettings.Settings[propertyName] != null)
+            if (appSettings.Settings[propertyName] != null)
             {
-                double stageAngleToleranceValue;
-                AngleUnit stageAngleToleranceUnit;
-                Angle.ParseForValueAndUnit(myDllConfigAppSettings.Settings[propertyName].Value, out stageAngleToleranceValue, out stageAngleToleranceUnit);
-                if (Double.IsNaN(stageAngleToleranceValue))
+                double value;
+                AngleUnit unit;
+                Angle.ParseForValueAndUnit(appSettings.Settings[propertyName].Value, out value, out unit);
+                if (Double.IsNaN(value))
                 {
                     throw new Exception("Incorrect value of " + propertyName + " in the XT plugin configuration file");
                 }
 
-                if (stageAngleToleranceUnit == null)
+                if (unit == null)
                 {
-                    stageAngleToleranceUnit = AngleUnit.Degrees;
+                    unit = AngleUnit.Degrees;
                 }
 
-                return new Angle(stageAngleToleranceValue, stageAngleToleranceUnit);
+                return new Angle(value, unit);
             }
 
             return defaultValue;
@@ -404,11 +404,8 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                 this.CurrentBeamType = this.DefaultBeamType = BeamType.Optical;
             }
 
-            foreach (var beam in this.availableBeams)
+            foreach (var beamType in this.availableBeams)
             {
-                // Copied into a loop-local variable so each lambda below captures its own beam
-                // rather than a shared iteration variable.
-                var beamType = beam;
                 // A failure on one beam is logged and skipped, so the other beams still get their
                 // subscriptions.
                 try
@@ -602,9 +599,6 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                     Max = limits.Max.ToBase()
                 };
 
-                // The setter raises ScanRotationLimitsChanged only when Min or Max differs, so the
-                // repeated assignment on the next line raises no second event.
-                this.ScanRotationLimits = perseusLimits;
                 this.ScanRotationLimits = perseusLimits;
             }
         }

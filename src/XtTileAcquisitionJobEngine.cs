@@ -149,8 +149,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
         protected virtual TileSetDefinition CreateTileSetDefinition(ITileLayer jobTileLayer)
         {
-            var tileSetDefinition = new TileSetDefinition(TileAcquisitionEngineType());
-            return tileSetDefinition;
+            return new TileSetDefinition(TileAcquisitionEngineType());
         }
 
         void tileAcquisition_Started(object sender, EventArgs e)
@@ -545,7 +544,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
                     // Default preview resolution. It is replaced below by the ScanResolution of
                     // the preview settings for this beam, when that value is set.
-                    ScanResolution wrongAspectRatioResolution = new ScanResolution(1024, 884);
+                    ScanResolution previewResolution = new ScanResolution(1024, 884);
 
                     XtAcquisitionParameters previewParameters = new XtAcquisitionParameters();
                     // Takes the first preview settings entry whose beam type matches the beam of
@@ -561,7 +560,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
                     if (previewParameters.ScanResolution.HasValue)
                     {
-                        wrongAspectRatioResolution = previewParameters.ScanResolution.Value;
+                        previewResolution = previewParameters.ScanResolution.Value;
                     }
 
                     // Square preview tiles get a square beam resolution taken from the configured
@@ -569,7 +568,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                     // Example: a configured 1536 x 1024 gives 512 x 512.
                     if (JobTileLayer.TilePixelWidth == JobTileLayer.TilePixelHeight)
                     {
-                        int size = wrongAspectRatioResolution.Width;
+                        int size = previewResolution.Width;
                         switch(size)
                         {
                             case 512:
@@ -583,23 +582,23 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
 
                         tileSetDefinition.BeamResolution = new ScanResolution(size, size);
                     }
-                    else if (!AspectRatioEquals(new ScanResolution(JobTileLayer.TilePixelWidth, JobTileLayer.TilePixelHeight), wrongAspectRatioResolution))
+                    else if (!AspectRatioEquals(new ScanResolution(JobTileLayer.TilePixelWidth, JobTileLayer.TilePixelHeight), previewResolution))
                     {
-                        // A 0 x 0 start makes minDiff 0, so the first candidate with a matching
+                        // A 0 x 0 start makes bestSize 0, so the first candidate with a matching
                         // aspect ratio is always taken.
                         ScanResolution bestResolution = new ScanResolution(0, 0);
-                        int minDiff = bestResolution.Width * bestResolution.Height;
-                        int desiredSize = wrongAspectRatioResolution.Width * wrongAspectRatioResolution.Height;
+                        int bestSize = bestResolution.Width * bestResolution.Height;
+                        int desiredSize = previewResolution.Width * previewResolution.Height;
                         foreach (var candidate in microscopeManager.GetAvailableResolutions(tileSetDefinition.BeamType))
                         {
                             if (AspectRatioEquals(new ScanResolution(JobTileLayer.TilePixelWidth, JobTileLayer.TilePixelHeight), candidate))
                             {
                                 int candidateSize = candidate.Width * candidate.Height;
                                 // Uses <=, so when later candidates tie, the later one wins.
-                                if (minDiff == 0 || Math.Abs(candidateSize - desiredSize) <= Math.Abs(minDiff - desiredSize))
+                                if (bestSize == 0 || Math.Abs(candidateSize - desiredSize) <= Math.Abs(bestSize - desiredSize))
                                 {
                                     bestResolution = candidate;
-                                    minDiff = bestResolution.Width * bestResolution.Height;
+                                    bestSize = bestResolution.Width * bestResolution.Height;
                                 }
                             }
                         }
@@ -611,12 +610,12 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                         }
                         else
                         {
-                            tileSetDefinition.BeamResolution = wrongAspectRatioResolution;
+                            tileSetDefinition.BeamResolution = previewResolution;
                         }
                     }
                     else
                     {
-                        tileSetDefinition.BeamResolution = wrongAspectRatioResolution;
+                        tileSetDefinition.BeamResolution = previewResolution;
                     }
                     tileSetDefinition.NumberOfFrames = previewParameters.NumberOfFrames.HasValue ? previewParameters.NumberOfFrames.Value : 1; 
                     tileSetDefinition.DwellTime = previewParameters.DwellTime;
@@ -660,7 +659,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                 tileSetDefinition.WorkingDistanceUseDegauss = xtAppSettings.WorkingDistanceUseDegauss;
                 // StageSettleDelay is in seconds. A TimeSpan tick is 100 ns, so 10,000,000 ticks
                 // make one second. Example: 0.5 gives 5,000,000 ticks, which is 500 ms.
-                tileSetDefinition.StageSettleDelay = new TimeSpan((long)(10000000f * xtAppSettings.StageSettleDelay));
+                tileSetDefinition.StageSettleDelay = new TimeSpan((long)(TimeSpan.TicksPerSecond * xtAppSettings.StageSettleDelay));
                 tileSetDefinition.OverlapVertical = this.JobTileLayer.VerticalOverlap.ToRendarioPercentage();
                 tileSetDefinition.OverlapHorizontal = this.JobTileLayer.HorizontalOverlap.ToRendarioPercentage();
                 tileSetDefinition.ColorDepth = JobTileLayer.PixelFormat.BitsPerPixel;

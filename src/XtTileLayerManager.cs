@@ -390,7 +390,6 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
                 return TimeSpan.Zero;
             }
 
-            // XT function updated to use function with argument to return beam type
             // A layer without cached parameters is estimated with empty ones; none are stored.
             var parameters = tileLayerDataCache.GetParameters(layer) ?? new XtAcquisitionParameters();
             var beamType = xtMicroscopeManager == null ? BeamType.Electron : xtMicroscopeManager.CurrentBeamType;
@@ -714,8 +713,7 @@ namespace Rendario.Applications.Perseus.Plugin.XT.Manager
             // OnCreateTemplate, OnSaveTemplate or OnApplyTileLayer.
             using (var stream = new MemoryStream(Convert.FromBase64String(template.SerializedPluginParameters)))
             {
-                XtAcquisitionParameters tileLayerData = DataContractSerializer.Deserialize<XtAcquisitionParameters>(stream);
-                template.PluginParametersObject = tileLayerData;
+                template.PluginParametersObject = DataContractSerializer.Deserialize<XtAcquisitionParameters>(stream);
             }
 
             return true;
